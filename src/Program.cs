@@ -111,7 +111,7 @@ namespace WatchFileAndBuild {
 		}
 
 		static void PackAll() {
-			string antFile = WorkPath + "\\packAll.xml";
+			string antFile = Path.Combine (WorkPath, "packAll.xml");
 			if (System.IO.File.Exists(antFile) ) {
 				CallAnt (antFile, false);
 			} else {
