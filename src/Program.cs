@@ -39,7 +39,7 @@ namespace WatchFileAndBuild {
 			FileSystemWatcher watcher = new FileSystemWatcher (WorkPath);
 			watcher.IncludeSubdirectories = true;
 			watcher.InternalBufferSize = bufferSize;
-			watcher.NotifyFilter =  NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size| NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+			watcher.NotifyFilter =  NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size| NotifyFilters.LastWrite;
 
 			watcher.Changed += new FileSystemEventHandler(OnFileOrFolderChanged);
 			watcher.Created += new FileSystemEventHandler(OnFileOrFolderChanged);
@@ -189,8 +189,8 @@ namespace WatchFileAndBuild {
 
 		private static bool IsIgnoreFile(string filePath) {
 
-			// The ".svn" check is case-sensitive, while the "\packs\" check is not.
-			return (filePath.IndexOf (".svn") > -1) || (filePath.ToLower ().IndexOf ("\\packs\\") > -1);
+			// The ".svn" check is case-sensitive, while the "packs" folder check is not.
+			return (filePath.IndexOf (".svn") > -1) || (filePath.ToLower ().IndexOf (Path.DirectorySeparatorChar + "packs" + Path.DirectorySeparatorChar) > -1);
 		}
 
 
