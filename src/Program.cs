@@ -145,8 +145,7 @@ namespace WatchFileAndBuild {
 				//调用Ant打包
 				foreach (string packFileName in System.IO.Directory.GetFiles(WorkPath, "*.pack.js.xml")) {
 
-					// Each config's text is read once and cached by full path, so later edits to a
-					// config do not change which scripts match it.
+					// Each config's text is cached by full path; an edited config refreshes it below.
 					if (!fileMaps.ContainsKey (packFileName)) {
 						var content=System.IO.File.ReadAllText (packFileName, Encoding.Default);
 						fileMaps.Add (packFileName,content);
@@ -168,12 +167,7 @@ namespace WatchFileAndBuild {
 
 					LogMessage ("检测到XML文件变动：" + fn, true);
 					CallAnt (filePath, true);
-					// This cache key is the bare file name, while the script branch looks up full
-					// paths, so the two branches never share an entry.
-					if (!fileMaps.ContainsKey (fn)) {
-						var content=System.IO.File.ReadAllText (filePath, Encoding.Default);
-						fileMaps.Add (fn,content);
-					} 
+					fileMaps [filePath] = System.IO.File.ReadAllText (filePath, Encoding.Default);
 				}
 
 			}
