@@ -11,7 +11,7 @@ wait_for() { # wait_for COMMAND...: true once COMMAND succeeds, false after 20 s
   for _ in $(seq 100); do "$@" && return 0; sleep 0.2; done
   return 1
 }
-Xvfb -displayfd 3 3>/tmp/watchfile-display.$$ >/dev/null 2>&1 &
+Xvfb -noreset -displayfd 3 3>/tmp/watchfile-display.$$ >/dev/null 2>&1 &
 xvfb=$!
 wait_for test -s /tmp/watchfile-display.$$ || exit 1
 export DISPLAY=:$(cat /tmp/watchfile-display.$$)
@@ -29,7 +29,7 @@ start() { # start [nopackall]: a folder with three scripts and two configs, and 
   # The program ends when its standard input closes: the fifo, opened for reading and writing, stays open.
   (cd "$dir" && exec env LD_PRELOAD="$root/stubs/libkernel32.so" mono "$root/src/bin/Release/net48/WatchFileAndBuild.exe" <>"$dir/stdin" >"$dir/out" 2>&1) &
   pid=$!
-  wait_for grep -q 正在监控文件变化 "$dir/out" && sleep 1
+  wait_for has out 正在监控文件变化 && sleep 1
 }
 has() { grep -qs -- "$2" "$dir/$1"; }
 ant_runs() { grep -c 执行Ant构建 "$dir/out"; }
