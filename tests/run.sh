@@ -40,7 +40,7 @@ finish() { # finish NAME CONDITION: counts the test, then stops the program and 
 }
 
 start
-wait_for has packs/all.js "var c"; finish "J1 runs Ant on packAll.xml, then watches" $?
+has out 正在监控文件变化 && wait_for has packs/all.js "var c"; finish "J1 runs Ant on packAll.xml, then watches" $?
 
 start nopackall
 has out 找不到全量打包的配置文件 && echo "var a = 2;" > "$dir/js/a.js" && wait_for has packs/a.js "a = 2"
