@@ -147,8 +147,15 @@ namespace WatchFileAndBuild {
 
 					// Each config's text is cached by full path; an edited config refreshes it below.
 					if (!fileMaps.ContainsKey (packFileName)) {
-						var content=System.IO.File.ReadAllText (packFileName, Encoding.Default);
-						fileMaps.Add (packFileName,content);
+						try {
+							var content=System.IO.File.ReadAllText (packFileName, Encoding.Default);
+							fileMaps.Add (packFileName,content);
+						} catch (IOException e) {
+							// A config that can't be read now (one still being saved is run itself
+							// when its change arrives) is skipped, and read again next time.
+							LogMessage ("读取打包配置失败：" + e.Message);
+							continue;
+						}
 					} 
 					// A plain substring match on the file name: "a.js" also matches a config that
 					// lists "aa.js".
@@ -167,7 +174,12 @@ namespace WatchFileAndBuild {
 
 					LogMessage ("检测到XML文件变动：" + fn, true);
 					CallAnt (filePath, true);
-					fileMaps [filePath] = System.IO.File.ReadAllText (filePath, Encoding.Default);
+					try {
+						fileMaps [filePath] = System.IO.File.ReadAllText (filePath, Encoding.Default);
+					} catch (IOException) {
+						// Not readable now: the script branch reads it again rather than use older text.
+						fileMaps.Remove (filePath);
+					}
 				}
 
 			}

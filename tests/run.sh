@@ -47,8 +47,9 @@ has out 找不到全量打包的配置文件 && echo "var a = 2;" > "$dir/js/a.j
 finish "J2 without packAll.xml says so and still watches" $?
 
 start
-echo "var a = 2;" > "$dir/js/a.js"
-wait_for has packs/a.js "a = 2" && sleep 3 && runs=$(ant_runs) && sleep 3 &&
+# A config that can't be read (a link to nothing) is run and skipped, and the program goes on.
+ln -s gone.xml "$dir/c.pack.js.xml" && sleep 2 && echo "var a = 2;" > "$dir/js/a.js"
+wait_for has packs/a.js "a = 2" && sleep 3 && runs=$(ant_runs) && sleep 3 && has out 读取打包配置失败 &&
   [ "$(ant_runs)" = "$runs" ] && has out "Ant构建：a.pack.js.xml" && ! has out "Ant构建：b.pack.js.xml"
 finish "J3 a script edit runs the configs that name it, no others, and stops" $?
 
