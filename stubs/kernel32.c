@@ -4,6 +4,8 @@
  * (the close event), on a thread of its own, as Windows does. When the handler returns false, or
  * has not returned within 5 seconds (Windows' limit for the close event), the process ends with
  * exit code 128 + the signal. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
 #include <pthread.h>
 #include <semaphore.h>
 #include <signal.h>
@@ -42,15 +44,26 @@ static void *dispatch (void *unused)
 	return NULL;
 }
 
+/* Mono's console puts a SIGINT handler of its own in place when Console.Read starts on a
+ * terminal, which would end the program without the control handler: while one is set, SIGINT
+ * stays here. */
+int sigaction (int sig, const struct sigaction *act, struct sigaction *old)
+{
+	static int (*next) (int, const struct sigaction *, struct sigaction *);
+	if (!next)
+		next = dlsym (RTLD_NEXT, "sigaction");
+	return next (sig, sig == SIGINT && handler ? NULL : act, old);
+}
+
 int SetConsoleCtrlHandler (ctrl_handler routine, int add)
 {
 	static pthread_t dispatcher;
-	handler = add ? routine : NULL;
 	if (!dispatcher) {
 		sem_init (&signalled, 0, 0);
 		pthread_create (&dispatcher, NULL, dispatch, NULL);
 		signal (SIGINT, on_signal);
 		signal (SIGHUP, on_signal);
 	}
+	handler = add ? routine : NULL;
 	return 1;
 }

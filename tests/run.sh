@@ -20,14 +20,17 @@ passed=0 failed=0
 pack() { # pack NAME OUTPUT SCRIPTS: a config that concatenates js/SCRIPTS into packs/OUTPUT
   echo "<project default=\"p\"><target name=\"p\"><concat destfile=\"packs/$2\"><filelist dir=\"js\" files=\"$3\"/></concat></target></project>" > "$dir/$1"
 }
-start() { # start [nopackall]: a folder with three scripts and two configs, and the program watching it
+start() { # start [nopackall|tty]: a folder with three scripts and two configs, and the program watching it
   dir=$(mktemp -d) && mkdir "$dir/js" && mkfifo "$dir/stdin"
   for s in a b c; do echo "var $s = 1;" > "$dir/js/$s.js"; done
-  [ "${1:-}" ] || pack packAll.xml all.js a.js,b.js,c.js
+  [ "${1:-}" = nopackall ] || pack packAll.xml all.js a.js,b.js,c.js
   pack a.pack.js.xml a.js a.js
   pack b.pack.js.xml b.js b.js
+  local run=(env LD_PRELOAD="$root/stubs/libkernel32.so" mono "$root/src/bin/Release/net48/WatchFileAndBuild.exe")
+  # tty: on a terminal of its own, as in a console, that takes what is written to the fifo as keys.
+  [ "${1:-}" = tty ] && run=(env TERM=xterm script -qefc "${run[*]}" /dev/null)
   # The program ends when its standard input closes: the fifo, opened for reading and writing, stays open.
-  (cd "$dir" && exec env LD_PRELOAD="$root/stubs/libkernel32.so" mono "$root/src/bin/Release/net48/WatchFileAndBuild.exe" <>"$dir/stdin" >"$dir/out" 2>&1) &
+  (cd "$dir" && exec "${run[@]}" <>"$dir/stdin" >"$dir/out" 2>&1) &
   pid=$!
   wait_for has out 正在监控文件变化 && sleep 1
 }
@@ -64,8 +67,9 @@ mkdir "$dir/.svn" "$dir/Packs" && echo x > "$dir/.svn/a.js" && echo x > "$dir/Pa
   echo "var b = 2;" > "$dir/js/b.js" && wait_for has packs/b.js "b = 2" && ! has out "a.js"
 finish "J5 changes under .svn and packs are skipped, a real edit is built" $?
 
-start
-kill -INT "$pid" && wait_for eval '! kill -0 $pid 2>/dev/null' && ! has out Exception
+start tty
+printf '\003' >"$dir/stdin" && wait_for eval '! kill -0 $pid 2>/dev/null'; wait "$pid"
+[ $? = 130 ] && ! has out Exception
 finish "J7 Ctrl+C reaches the handler and ends the program" $?
 
 kill "$xvfb"; rm -f /tmp/watchfile-display.$$
