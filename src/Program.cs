@@ -55,7 +55,8 @@ namespace WatchFileAndBuild {
 
 			// The timer starts only after the full build has been launched; events raised before
 			// then are already queued.
-			buildTimer = new System.Threading.Timer(new System.Threading.TimerCallback(WatchFileListChange), null, dueTime, period);
+			// It fires once, and each tick sets the next so ticks don't pile up.
+			buildTimer = new System.Threading.Timer(new System.Threading.TimerCallback(WatchFileListChange), null, dueTime, Timeout.Infinite);
 
             Win32NotifyIcon.setMonitor();
 
@@ -95,6 +96,7 @@ namespace WatchFileAndBuild {
 					BuildFileList (filepath_list);
 				}
 			}
+			buildTimer.Change (period, Timeout.Infinite);
 
 
 		}
