@@ -134,7 +134,8 @@ namespace WatchFileAndBuild {
                 pi.WindowStyle = ProcessWindowStyle.Hidden;
             }
 
-			Process.Start(pi);
+			// Only the handle is released; Ant runs on.
+			Process.Start(pi)?.Dispose();
 		}
 
 		private static void BuildFile(string filePath) {
