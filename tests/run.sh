@@ -43,34 +43,34 @@ finish() { # finish NAME CONDITION: counts the test, then stops the program and 
 }
 
 start
-has out 正在监控文件变化 && wait_for has packs/all.js "var c"; finish "J1 runs Ant on packAll.xml, then watches" $?
+has out 正在监控文件变化 && wait_for has packs/all.js "var c"; finish "runs Ant on packAll.xml, then watches" $?
 
 start nopackall
 has out 找不到全量打包的配置文件 && echo "var a = 2;" > "$dir/js/a.js" && wait_for has packs/a.js "a = 2"
-finish "J2 without packAll.xml says so and still watches" $?
+finish "without packAll.xml says so and still watches" $?
 
 start
 # A config that can't be read (a link to nothing) is run and skipped, and the program goes on.
 ln -s gone.xml "$dir/c.pack.js.xml" && sleep 2 && echo "var a = 2;" > "$dir/js/a.js"
 wait_for has packs/a.js "a = 2" && sleep 3 && runs=$(ant_runs) && sleep 3 && has out 读取打包配置失败 &&
   [ "$(ant_runs)" = "$runs" ] && has out "Ant构建：a.pack.js.xml" && ! has out "Ant构建：b.pack.js.xml"
-finish "J3 a script edit runs the configs that name it, no others, and stops" $?
+finish "a script edit runs the configs that name it, no others, and stops" $?
 
 start
 echo "var a = 2;" > "$dir/js/a.js" && wait_for has packs/a.js "a = 2" &&
   pack a.pack.js.xml a.js a.js,c.js && wait_for has packs/a.js "c = 1" &&
   echo "var c = 2;" > "$dir/js/c.js" && wait_for has packs/a.js "c = 2"
-finish "J4 an edited config is run, and then for a script it now names" $?
+finish "an edited config is run, and then for a script it now names" $?
 
 start
 mkdir "$dir/.svn" "$dir/Packs" && echo x > "$dir/.svn/a.js" && echo x > "$dir/Packs/a.js" && sleep 2 &&
   echo "var b = 2;" > "$dir/js/b.js" && wait_for has packs/b.js "b = 2" && ! has out "a.js"
-finish "J5 changes under .svn and packs are skipped, a real edit is built" $?
+finish "changes under .svn and packs are skipped, a real edit is built" $?
 
 start tty
 printf '\003' >"$dir/stdin" && wait_for eval '! kill -0 $pid 2>/dev/null'; wait "$pid"
 [ $? = 130 ] && ! has out Exception
-finish "J7 Ctrl+C reaches the handler and ends the program" $?
+finish "Ctrl+C reaches the handler and ends the program" $?
 
 kill "$xvfb"; rm -f /tmp/watchfile-display.$$
 echo "$passed passed, $failed failed"
