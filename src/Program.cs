@@ -204,7 +204,7 @@ namespace WatchFileAndBuild {
 
 
 		private static void LogMessage(string msg,bool isShowTip=false) {
-			msg="" + (GetDateStr () + msg);
+			msg = GetDateStr () + msg;
 
 
 			if (isShowTip) {
