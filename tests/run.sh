@@ -68,7 +68,7 @@ mkdir "$dir/.svn" "$dir/Packs" && echo x > "$dir/.svn/a.js" && echo x > "$dir/Pa
 finish "changes under .svn and packs are skipped, a real edit is built" $?
 
 start tty
-printf '\003' >"$dir/stdin" && wait_for eval '! kill -0 $pid 2>/dev/null'; wait "$pid"
+printf '\003' >"$dir/stdin" && wait_for eval '! kill -0 $pid 2>/dev/null' && wait "$pid"
 [ $? = 130 ] && ! has out Exception
 finish "Ctrl+C reaches the handler and ends the program" $?
 
